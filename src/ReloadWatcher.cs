@@ -1,5 +1,6 @@
 using System;
 using HarmonyLib;
+using Peak;
 using Photon.Pun;
 using UnityEngine;
 using UnityEngine.SceneManagement;
