@@ -113,6 +113,7 @@ namespace KeepCheckpoint
                 if (!loadingSeen && now - airportAskedAt >= GiveUpSeconds)
                 {
                     pendingRunId = null;
+                    airportAskedAt = float.NaN;
                     Cover.ClearRoom();
                     EndRun($"the airport did not start loading {GiveUpSeconds} seconds after it was asked for");
                 }

@@ -141,6 +141,22 @@ namespace KeepCheckpoint.Tests
             Assert.Contains("The run ends as usual: the checkpoint is from another run.", log.ToString());
             Assert.True(Quicksave.Exists);
             Assert.Equal(GameHandler.IslandScene, Scene);
+
+            // An airport that never starts loading ends the run once.
+            static bool Skip() => false;
+            var harmony = new Harmony("tests.noairport");
+            harmony.Patch(AccessTools.Method(typeof(GameOverHandler), nameof(GameOverHandler.LoadAirportMaster)),
+                new HarmonyMethod(((Func<bool>)Skip).Method));
+            try
+            {
+                Do("start 3", "campfire", "die all");
+                Frames.Run(8);
+            }
+            finally
+            {
+                harmony.UnpatchAll(harmony.Id);
+            }
+            Assert.Single(log.ToString().Split('\n'), l => l.Contains("the airport did not start loading"));
         }
 
         [Fact]
