@@ -79,7 +79,7 @@ namespace KeepCheckpoint
             {
                 // This is set again on every scene load, so leaving the airport switches
                 // LateUpdate to the island checks.
-                atAirport = scene.name == "Airport";
+                atAirport = scene.name == Wipe.AirportScene;
                 // Settling time from an earlier scene never counts toward this one.
                 islandReadySince = float.NaN;
                 // While already showing, a second airport load neither restarts the timeout nor
@@ -193,7 +193,7 @@ namespace KeepCheckpoint
                     islandReadySince = now;
                 }
                 // Example: ready at 40.2, so hidden on the first frame at or after 41.2.
-                if (now - islandReadySince >= 1f)
+                if (now - islandReadySince >= IslandSettleSeconds)
                 {
                     Hide("back at the campfire");
                 }
