@@ -214,7 +214,7 @@ namespace KeepCheckpoint
             {
                 airportReadySince = now;
             }
-            if (now - airportReadySince < SettleSeconds)
+            if (now - airportReadySince < AirportSettleSeconds)
             {
                 return;
             }
